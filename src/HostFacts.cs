@@ -32,7 +32,8 @@ internal static class HostFacts
         string zone = "";
         try
         {
-            if (TimeZoneInfo.TryConvertWindowsIdToIanaId(TimeZoneInfo.Local.Id, out var iana))
+            if (TimeZoneConverter.TZConvert.TryWindowsToIana(TimeZoneInfo.Local.Id, out var iana)
+                || TimeZoneConverter.TZConvert.KnownIanaTimeZoneNames.Contains(iana = TimeZoneInfo.Local.Id))
                 zone = iana;
         }
         catch { /* zone stays empty */ }

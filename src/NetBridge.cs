@@ -68,13 +68,11 @@ internal static class NetBridge
         try { old.Cancel(); } catch { }
     }
 
-    private static readonly HttpClient Http = new(new SocketsHttpHandler
+    private static readonly HttpClient Http = new(new HttpClientHandler
     {
         AllowAutoRedirect        = false,
-        AutomaticDecompression   = System.Net.DecompressionMethods.All,
+        AutomaticDecompression   = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
         UseCookies               = false,
-        ConnectTimeout           = TimeSpan.FromSeconds(20),
-        PooledConnectionLifetime = TimeSpan.FromMinutes(5),
         MaxConnectionsPerServer  = 8,
     })
     {
@@ -355,7 +353,7 @@ internal static class NetBridge
             whole = new MemoryStream();
             if (method != "HEAD")
             {
-                using var from = await res.Content.ReadAsStreamAsync(cts.Token);
+                using var from = await res.Content.ReadAsStreamAsync();
                 var chunk = new byte[80 * 1024];
                 int n;
                 while ((n = await from.ReadAsync(chunk, 0, chunk.Length, cts.Token)) > 0)

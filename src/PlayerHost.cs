@@ -121,7 +121,7 @@ public sealed class PlayerHost
             // The write time of the main assembly in ticks, so any rebuild of the program gives a
             // new stamp. "?" never matches a real stamp, so an unreadable file makes the list be
             // remade.
-            try { return File.GetLastWriteTimeUtc(Path.Combine(AppContext.BaseDirectory, "ModernPlayer.dll")).Ticks.ToString(CultureInfo.InvariantCulture); }
+            try { return File.GetLastWriteTimeUtc(Path.Combine(AppContext.BaseDirectory, "ModernPlayer.exe")).Ticks.ToString(CultureInfo.InvariantCulture); }
             catch { return "?"; }
         }
     }
@@ -324,7 +324,8 @@ public sealed class PlayerHost
                 vlc.Log += (_, e) => { if (e.Level < LogLevel.Warning) return; try { File.AppendAllText(path, $"{DateTime.Now:HH:mm:ss.fff} {e.Level} {e.Module}: {e.Message}\n"); } catch { } };
             }
             mp = new MediaPlayer(vlc) { EnableHardwareDecoding = true, EnableKeyInput = false,
-                                        EnableMouseInput = false, Hwnd = hwnd };
+                                        EnableMouseInput = false };
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) mp.XWindow = (uint)hwnd; else mp.Hwnd = hwnd;
             // Every handler copies playingTurn when the event fires and checks it again on the
             // engine thread. Events from a stream that has since been replaced are dropped that
             // way.
@@ -404,7 +405,7 @@ public sealed class PlayerHost
         // A stream with no video track never raises Vout, so the first clock tick past zero stands
         // in for it.
         if (!ready && ms > 0 && mp.VideoTrackCount <= 0) Ready(t);   // audio-only: there is no picture to wait for
-        var now = Environment.TickCount64;
+        var now = Program.Clock.ElapsedMilliseconds;
         // At most one time message every 450 ms; ticks that come sooner are dropped.
         if (now - lastTimeSent < 450) return;
         lastTimeSent = now;

@@ -29,7 +29,6 @@ public static class Program
         AppDomain.CurrentDomain.UnhandledException += (_, e) => Note(e.ExceptionObject as Exception);
         Application.ThreadException += (_, e) => Note(e.Exception);
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 
@@ -56,7 +55,7 @@ public static class Program
             {
                 // This process is skipped, and so are processes with no main window yet. Only the
                 // first match is brought forward.
-                if (p.Id == Environment.ProcessId || p.MainWindowHandle == 0) continue;
+                if (p.Id == Process.GetCurrentProcess().Id || p.MainWindowHandle == IntPtr.Zero) continue;
                 if (IsIconic(p.MainWindowHandle)) ShowWindow(p.MainWindowHandle, 9);   // SW_RESTORE
                 SetForegroundWindow(p.MainWindowHandle);
                 break;
@@ -93,7 +92,7 @@ public sealed class Options
         foreach (var a in args)
         {
             if (a.StartsWith("--mp-debug-port=", StringComparison.Ordinal)
-                && int.TryParse(a.AsSpan(16), out var port) && port > 1024 && port < 65536) o.DebugPort = port;
+                && int.TryParse(a.Substring(16), out var port) && port > 1024 && port < 65536) o.DebugPort = port;
             if (a == "--mp-red") o.Red = true;
             if (a.StartsWith("--mp-window=", StringComparison.Ordinal))
             {

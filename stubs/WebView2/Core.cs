@@ -13,10 +13,9 @@ namespace Microsoft.Web.WebView2.Core;
 
 public enum CoreWebView2WebResourceContext { All, Other }
 
-[Flags]
-public enum CoreWebView2WebResourceRequestSourceKinds { None = 0, All = 7 }
+public enum CoreWebView2WebResourceRequestSourceKinds { All }
 
-public enum CoreWebView2HostResourceAccessKind { Deny, Allow }
+public enum CoreWebView2HostResourceAccessKind { Allow }
 
 public class CoreWebView2EnvironmentOptions
 {

@@ -22,6 +22,19 @@ public class StartTests(App app)
         var text = page.GetStringAsync("http://tv.modernplayer.example/index.html").Result;
         Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "web", "index.html")), text);
     }
+
+    [Fact]
+    public void TheLogsAreWritten()
+    {
+        var folder = Path.Combine(app.Data, "ModernPlayer");
+        // A message that the window cannot read throws on its thread: the crash log keeps it.
+        app.Send("""{"op":"seal"}""");
+        for (var until = DateTime.UtcNow.AddSeconds(10); !File.Exists(Path.Combine(folder, "crash.log")) && DateTime.UtcNow < until;) Thread.Sleep(100);
+        Assert.Contains("KeyNotFoundException", File.ReadAllText(Path.Combine(folder, "crash.log")));
+        // The debug port turns on VLC's log and the net bridge's trace.
+        Assert.Contains("HOST warm", File.ReadAllText(Path.Combine(folder, "vlc.log")));
+        Assert.Contains("attach", File.ReadAllText(Path.Combine(folder, "net.log")));
+    }
 }
 
 public class OptionsTests

@@ -152,14 +152,14 @@ public class CoreWebView2
         switch (request.Method + " " + request.Uri)
         {
             case "POST /message":
-                ui.Post(_ => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = text }), null);
+                OnUi(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { WebMessageAsJson = text }));
                 return Answer(204, "No Content", null);
             case "GET /messages":
                 var lines = new StringBuilder();
                 while (posted.TryDequeue(out var json)) lines.Append(json).Append('\n');
                 return Answer(200, "OK", "application/json", lines.ToString());
             case "POST /navigate":
-                ui.Post(_ => Navigate(text.Trim()), null);
+                OnUi(() => Navigate(text.Trim()));
                 return Answer(204, "No Content", null);
             default:
                 return Answer(404, "Not Found", null);
@@ -177,7 +177,7 @@ public class CoreWebView2
             e.Request.Method = request.Method; e.Request.Uri = request.Uri; e.Request.Content = request.Content;
             e.Request.Headers.All.AddRange(request.Headers.All);
             var raised = new TaskCompletionSource<bool>();
-            ui.Post(_ => { try { WebResourceRequested?.Invoke(this, e); } finally { raised.SetResult(true); } }, null);
+            OnUi(() => { try { WebResourceRequested?.Invoke(this, e); } finally { raised.SetResult(true); } });
             raised.Task.Wait();
             e.Deferral?.Done.Task.Wait();
             if (e.Response != null) return e.Response;
@@ -189,6 +189,9 @@ public class CoreWebView2
             ? Answer(200, "OK", file.EndsWith(".html", StringComparison.OrdinalIgnoreCase) ? "text/html" : "application/octet-stream", File.ReadAllBytes(file))
             : Answer(404, "Not Found", null);
     }
+
+    /// <summary>Runs on the window's thread; what a handler throws reaches the window's ThreadException, as from the browser.</summary>
+    void OnUi(Action raise) => ui.Post(_ => { try { raise(); } catch (Exception e) { System.Windows.Forms.Application.OnThreadException(e); } }, null);
 
     static CoreWebView2WebResourceResponse Answer(int status, string reason, string? type, object? body = null)
     {

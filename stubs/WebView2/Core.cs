@@ -65,7 +65,7 @@ public class CoreWebView2Deferral
 public class CoreWebView2WebResourceRequestedEventArgs : EventArgs
 {
     internal CoreWebView2Deferral? Deferral;
-    public CoreWebView2WebResourceRequest Request { get; } = new();
+    public CoreWebView2WebResourceRequest Request { get; internal set; } = new();
     public CoreWebView2WebResourceContext ResourceContext => CoreWebView2WebResourceContext.Other;
     public CoreWebView2WebResourceResponse? Response { get; set; }
     public CoreWebView2Deferral GetDeferral() => Deferral ??= new CoreWebView2Deferral();
@@ -173,9 +173,7 @@ public class CoreWebView2
         lock (filters) caught = filters.Exists(f => f.IsMatch(request.Uri));
         if (caught)
         {
-            var e = new CoreWebView2WebResourceRequestedEventArgs();
-            e.Request.Method = request.Method; e.Request.Uri = request.Uri; e.Request.Content = request.Content;
-            e.Request.Headers.All.AddRange(request.Headers.All);
+            var e = new CoreWebView2WebResourceRequestedEventArgs { Request = request };
             var raised = new TaskCompletionSource<bool>();
             OnUi(() => { try { WebResourceRequested?.Invoke(this, e); } finally { raised.SetResult(true); } });
             raised.Task.Wait();

@@ -148,7 +148,8 @@ internal static class NetBridge
     /// <summary>
     /// Checks a destination by literal form, before the hostname is ever
     /// resolved: only absolute http and https URLs, never the page's own
-    /// host, never a file or UNC path.
+    /// host, never a file or UNC path, never a loopback, private-network,
+    /// link-local or unspecified address.
     /// </summary>
     internal static bool Allowed(string raw, string host, out Uri? url)
     {
@@ -160,11 +161,23 @@ internal static class NetBridge
             return false;
 
         if (string.Equals(target.Host, host, StringComparison.OrdinalIgnoreCase)
-            || target.IsFile || target.IsUnc)
+            || target.IsFile || target.IsUnc || Inside(target))
             return false;
 
         url = target;
         return true;
+    }
+
+    private static bool Inside(Uri target)
+    {
+        if (target.IsLoopback) return true;
+        if (!System.Net.IPAddress.TryParse(target.DnsSafeHost, out var ip)) return false;
+        if (ip.IsIPv4MappedToIPv6) ip = ip.MapToIPv4();
+        var b = ip.GetAddressBytes();
+        return ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork
+            ? b[0] is 0 or 10 || (b[0] == 169 && b[1] == 254) || (b[0] == 172 && (b[1] & 0xF0) == 16)
+              || (b[0] == 192 && b[1] == 168)
+            : ip.Equals(System.Net.IPAddress.IPv6Any) || ip.IsIPv6LinkLocal || ip.IsIPv6SiteLocal || (b[0] & 0xFE) == 0xFC;
     }
 
     private static string? Query(string query, string name)
@@ -343,8 +356,9 @@ internal static class NetBridge
         using (res)
         {
             // The body is read whole, so its length can be announced to the
-            // renderer; the ceilings hold while it is read.
-            if (res.Content.Headers.ContentLength > MaxBytes)
+            // renderer; the ceilings hold while it is read. HEAD reads none
+            // and announces the server's length.
+            if (method != "HEAD" && res.Content.Headers.ContentLength > MaxBytes)
             {
                 e.Response = Failure(env, 413, "Too-Big", cors);
                 return;
@@ -379,7 +393,7 @@ internal static class NetBridge
             var ct = res.Content.Headers.ContentType?.ToString();
             if (!string.IsNullOrEmpty(ct))
                 hdr.Append("Content-Type: ").Append(ct).Append("\r\n");
-            hdr.Append("Content-Length: ").Append(whole.Length).Append("\r\n");
+            hdr.Append("Content-Length: ").Append(method == "HEAD" ? res.Content.Headers.ContentLength ?? 0 : whole.Length).Append("\r\n");
             hdr.Append("Cache-Control: no-store\r\n");
             hdr.Append("X-MP-Url: ").Append(Uri.EscapeDataString(target.AbsoluteUri)).Append("\r\n");
             hdr.Append("X-MP-Redirected: ").Append(redirected ? "1" : "0").Append(cors);

@@ -9,12 +9,14 @@ namespace ModernPlayer.Tests;
 
 /// <summary>
 /// The real ModernPlayer.exe under Mono on the test's display, with --mp-debug-port: the WebView2
-/// stand-in's port plays the page's part. Its data folder is its own.
+/// stand-in's port plays the page's part. Its data folder is its own. Its requests to names go out through
+/// http_proxy on 127.0.0.1:<see cref="Proxy"/>, where a test's server stands for every host; 127.0.0.1 is direct.
 /// </summary>
 public sealed class App : IDisposable
 {
     public static readonly string Exe = Path.Combine(AppContext.BaseDirectory, "ModernPlayer.exe");
     public readonly int Port = FreePort();
+    public readonly int Proxy = FreePort();
     public readonly string Data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mp-test-" + Guid.NewGuid())).FullName;
     readonly Process process;
     readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(60) };
@@ -26,6 +28,8 @@ public sealed class App : IDisposable
     {
         var start = new ProcessStartInfo("mono", $"\"{Exe}\" --mp-debug-port={Port} {string.Join(" ", args)}") { UseShellExecute = false };
         start.EnvironmentVariables["XDG_DATA_HOME"] = Data;
+        start.EnvironmentVariables["http_proxy"] = $"http://127.0.0.1:{Proxy}";
+        start.EnvironmentVariables["no_proxy"] = "127.0.0.1";
         process = Process.Start(start)!;
         for (var until = DateTime.UtcNow.AddSeconds(30); ; Thread.Sleep(200))
             try { Send("{}"); break; }
@@ -83,15 +87,17 @@ public sealed class App : IDisposable
 [CollectionDefinition("running")]
 public sealed class Running : ICollectionFixture<App> { }
 
-/// <summary>A small HTTP server on 127.0.0.1 that answers as the test tells it.</summary>
+/// <summary>A small HTTP server on 127.0.0.1 that answers as the test tells it; on "http://*:N/" for every host.</summary>
 public sealed class Local : IDisposable
 {
     readonly HttpListener listener = new();
-    public readonly string Url = $"http://127.0.0.1:{App.FreePort()}/";
+    public readonly string Url;
 
-    public Local(Action<HttpListenerContext> answer)
+    public Local(Action<HttpListenerContext> answer) : this(answer, $"http://127.0.0.1:{App.FreePort()}/") { }
+
+    public Local(Action<HttpListenerContext> answer, string prefix)
     {
-        listener.Prefixes.Add(Url);
+        listener.Prefixes.Add(Url = prefix);
         listener.Start();
         Task.Run(async () =>
         {

@@ -22,10 +22,10 @@ internal static class NetBridge
     /// <summary>The path the page calls; narrow on purpose, so this
     /// cannot be mistaken for a general proxy.</summary>
     internal const string Path = "/__net";
-    internal const string Address = "http://net.modernplayer.example" + Path;
+    internal const string Address = "http://" + OwnHost + Path;
 
     /// <summary>The bridge's own host; every request to it is answered here.</summary>
-    internal const string Other = "net.modernplayer.example";
+    internal const string OwnHost = "net.modernplayer.example";
 
     /// <summary>Largest single response.</summary>
     private const long MaxBytes = 96L * 1024 * 1024;
@@ -119,7 +119,7 @@ internal static class NetBridge
             core.AddWebResourceRequestedFilter("http://" + host + Path + "*",
                                                CoreWebView2WebResourceContext.All,
                                                CoreWebView2WebResourceRequestSourceKinds.All);
-            core.AddWebResourceRequestedFilter("http://" + Other + "/*",
+            core.AddWebResourceRequestedFilter("http://" + OwnHost + "/*",
                                                CoreWebView2WebResourceContext.All,
                                                CoreWebView2WebResourceRequestSourceKinds.All);
             Say("filters with source kinds");
@@ -129,7 +129,7 @@ internal static class NetBridge
             Say("source kinds refused: " + ex.GetType().Name + " " + ex.Message);
             core.AddWebResourceRequestedFilter("http://" + host + Path + "*",
                                                CoreWebView2WebResourceContext.All);
-            core.AddWebResourceRequestedFilter("http://" + Other + "/*",
+            core.AddWebResourceRequestedFilter("http://" + OwnHost + "/*",
                                                CoreWebView2WebResourceContext.All);
         }
 
@@ -213,8 +213,8 @@ internal static class NetBridge
     private static async Task Answer(CoreWebView2 core, string host, CoreWebView2WebResourceRequestedEventArgs e)
     {
         if (!Uri.TryCreate(e.Request.Uri, UriKind.Absolute, out var incoming)) return;
-        bool apart = string.Equals(incoming.Host, Other, StringComparison.OrdinalIgnoreCase);
-        if (!apart
+        bool ownHost = string.Equals(incoming.Host, OwnHost, StringComparison.OrdinalIgnoreCase);
+        if (!ownHost
             && !(string.Equals(incoming.Host, host, StringComparison.OrdinalIgnoreCase)
                  && incoming.AbsolutePath == Path))
             return;
@@ -222,13 +222,13 @@ internal static class NetBridge
         // Requests to the bridge's own host are cross-origin for the page, so
         // every answer to them says the page's origin may read it.
         var env = core.Environment;
-        string cors = apart
+        string cors = ownHost
             ? "\r\nAccess-Control-Allow-Origin: http://" + host
               + "\r\nAccess-Control-Expose-Headers: X-MP-Url, X-MP-Redirected, X-MP-Net, Content-Length"
               + "\r\nVary: Origin"
             : "";
 
-        if (apart && string.Equals(e.Request.Method, "OPTIONS", StringComparison.OrdinalIgnoreCase))
+        if (ownHost && string.Equals(e.Request.Method, "OPTIONS", StringComparison.OrdinalIgnoreCase))
         {
             e.Response = env.CreateWebResourceResponse(null, 204, "No Content",
                 "Access-Control-Allow-Origin: http://" + host

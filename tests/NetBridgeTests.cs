@@ -43,12 +43,12 @@ public class NetBridgeTests(App app)
         using var server = Server();
         using var page = app.Page();
         var url = "http://media.example/echo";
-        var apart = page.GetAsync(Through(url)).Result;
-        Assert.Equal(HttpStatusCode.Accepted, apart.StatusCode);
-        Assert.StartsWith("GET\n", apart.Content.ReadAsStringAsync().Result);
-        Assert.Equal(Uri.EscapeDataString(url), Header(apart, "X-MP-Url"));
-        Assert.Equal("0", Header(apart, "X-MP-Redirected"));
-        Assert.Equal("http://tv.modernplayer.example", Header(apart, "Access-Control-Allow-Origin"));
+        var ownHost = page.GetAsync(Through(url)).Result;
+        Assert.Equal(HttpStatusCode.Accepted, ownHost.StatusCode);
+        Assert.StartsWith("GET\n", ownHost.Content.ReadAsStringAsync().Result);
+        Assert.Equal(Uri.EscapeDataString(url), Header(ownHost, "X-MP-Url"));
+        Assert.Equal("0", Header(ownHost, "X-MP-Redirected"));
+        Assert.Equal("http://tv.modernplayer.example", Header(ownHost, "Access-Control-Allow-Origin"));
 
         var own = page.GetAsync("http://tv.modernplayer.example/__net?u=" + Uri.EscapeDataString(url)).Result;
         Assert.Equal(HttpStatusCode.Accepted, own.StatusCode);

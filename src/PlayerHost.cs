@@ -176,7 +176,7 @@ public sealed class PlayerHost
     }
 
     // LibVLC does not keep Windows awake while it plays.
-    [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+    [DllImport("kernel32.dll")]
     static extern uint SetThreadExecutionState(uint flags);
     const uint ES_CONTINUOUS = 0x80000000, ES_SYSTEM_REQUIRED = 1, ES_DISPLAY_REQUIRED = 2;
     bool awake;
